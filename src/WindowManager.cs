@@ -53,6 +53,9 @@ namespace PrintiDTouch_TC
         [DllImport("user32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         static extern int GetClassName(IntPtr hWnd, StringBuilder lpClassName, int nMaxCount);
 
+        [DllImport("user32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        static extern int GetWindowText(IntPtr hWnd, StringBuilder lpString, int nMaxCount);
+
         public static void RunWindowManager()
         {
             processWindows = new Dictionary<int, List<IntPtr>>();
@@ -125,6 +128,12 @@ namespace PrintiDTouch_TC
                         }), 0);
                         // Windows with no child windows are never captured.
                         if (nChildren == 0)
+                            return true;
+
+                        // With a window name set, only the window with that caption is captured.
+                        StringBuilder caption = new StringBuilder(256);
+                        GetWindowText(hWnd, caption, caption.Capacity);
+                        if (TCConfiguration.WindowName != "" && caption.ToString() != TCConfiguration.WindowName)
                             return true;
 
 
