@@ -131,10 +131,13 @@ namespace PrintiDTouch_TC
                             return true;
 
                         // With a window name set, only the window with that caption is captured.
-                        StringBuilder caption = new StringBuilder(256);
-                        GetWindowText(hWnd, caption, caption.Capacity);
-                        if (TCConfiguration.WindowName != "" && caption.ToString() != TCConfiguration.WindowName)
-                            return true;
+                        if (TCConfiguration.WindowName != "")
+                        {
+                            StringBuilder caption = new StringBuilder(256);
+                            GetWindowText(hWnd, caption, caption.Capacity);
+                            if (caption.ToString() != TCConfiguration.WindowName)
+                                return true;
+                        }
 
 
                         validWindows.Add(hWnd);
