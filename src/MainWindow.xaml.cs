@@ -96,6 +96,7 @@ namespace PrintiDTouch_TC
             // every row and its settings.
             int newQty = 0;
             Int32.TryParse(qty.Text, out newQty);
+            if (newQty < 0) newQty = 0;
 
             // Shrinking trims from the end, so the remaining first rows keep their settings.
             while (newQty < thinClients.Count)
@@ -161,6 +162,7 @@ namespace PrintiDTouch_TC
                 if(!await thinClients[i].ValidatePrinter())
                 {
                     Logger.Log(thinClients[i].IP + " - Erro. Ignorando esta impressora");
+                    continue;
                 }
                 thinClients[i].StartProcess();
                 thinClients[i].StartMonitoring();

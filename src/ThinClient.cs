@@ -36,9 +36,10 @@ namespace PrintiDTouch_TC
         IntPtr hWnd;
         /// <summary>
         /// Replaced by the capture thread on every changed frame and copied by the printer thread,
-        /// both while holding the lock on this stream.
+        /// both while holding sharedMSLocker.
         /// </summary>
         MemoryStream sharedMS = new MemoryStream();
+        object sharedMSLocker = new object();
         /// <summary>
         /// Auto-reset, so a burst of frames wakes the printer thread once and only the latest frame
         /// gets sent.
@@ -103,7 +104,7 @@ namespace PrintiDTouch_TC
             run = true;
             tMonitor = new Thread(() => { this.RunMonitor(); });
             tMonitor.Start();
-            tPrinter = new Thread(() => { this.RunPrinter(); });
+            tPrinter = new Thread(() => { this.RunPrinter().Wait(); });
             tPrinter.Start();
         }
 
@@ -284,7 +285,7 @@ namespace PrintiDTouch_TC
                             using (var ms = new MemoryStream())
                             {
                                 newImage.Save(ms, ImageFormat.Jpeg);
-                                lock (sharedMS)
+                                lock (sharedMSLocker)
                                 {
                                     if (sharedMS != null) sharedMS.Dispose();
                                     sharedMS = new MemoryStream(ms.ToArray());
@@ -306,10 +307,11 @@ namespace PrintiDTouch_TC
             Logger.Log("Fim do monitor do IP: " + IP);
         }
         /// <summary>
-        /// async void, so after the first await the rest runs on thread-pool threads, and an
-        /// exception that escapes the try blocks is not caught by any caller.
+        /// tPrinter waits on the returned task, so joining it waits for both loops to end. After the
+        /// first await the rest runs on thread-pool threads, and an exception that escapes the try
+        /// blocks ends the program from tPrinter.
         /// </summary>
-        async void RunPrinter()
+        async Task RunPrinter()
         {
             Thread.CurrentThread.Name = IP + "-Printer";
 
@@ -350,7 +352,7 @@ namespace PrintiDTouch_TC
                 //Enviar conteudo para o cliente: http://192.168.200.101/kds/v1/image
                 if (newImage.WaitOne(100))
                 {
-                    lock (sharedMS)
+                    lock (sharedMSLocker)
                     {
                         if (_ms != null) _ms.Dispose();
                         // Copies the frame so the upload can take its time without holding the
@@ -367,6 +369,7 @@ namespace PrintiDTouch_TC
                         {
                             var response = await client.PostAsync("http://" + IP + "/kds/v1/image", sc);
                             string responseBodyAsText = await response.Content.ReadAsStringAsync();
+                            if (response.StatusCode != System.Net.HttpStatusCode.OK) throw new Exception("Código de retorno errado: " + response.StatusCode.ToString());
                             Logger.Log(IP + " - Sucesso!");
                         }
                         catch (Exception e)

@@ -1,4 +1,6 @@
 using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
@@ -31,6 +33,23 @@ namespace PrintiDTouch_TC.Tests
 
             Assert.IsType<NotFoundResult>(Post("127.0.0.9", "{\"type\":\"key\",\"keyCode\":65}"));
             Assert.IsType<BadRequestResult>(Post("127.0.0.2", "{\"type\":\"scroll\"}"));
+        }
+
+        [Fact]
+        public void ServerThatCannotStartSaysSoInTheLog()
+        {
+            // Another program already holds the port.
+            var listener = new TcpListener(IPAddress.Any, 55555);
+            listener.Start();
+            try
+            {
+                new Main();
+                Assert.True(SpinWait.SpinUntil(() => Logger.getLog().Contains("Erro iniciando servidor web"), 10000));
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -49,6 +51,29 @@ namespace PrintiDTouch_TC.Tests
             finally
             {
                 foreach (var printer in printers) printer.Stop();
+            }
+        }
+
+        [Fact]
+        public void StopAllWaitsForThePrinterLoop()
+        {
+            // A printer that takes the connection and never answers, so the registration is
+            // still waiting for its timeout when Stop comes.
+            var listener = new TcpListener(IPAddress.Parse("127.0.0.4"), 80);
+            listener.Start();
+            try
+            {
+                var thinClient = new ThinClient("127.0.0.4", "software.sh");
+                thinClient.StartMonitoring();
+                using (listener.AcceptTcpClient())
+                {
+                    thinClient.StopAll();
+                    Assert.Contains("127.0.0.4 - Erro configurando impressora", Logger.getLog());
+                }
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
 
