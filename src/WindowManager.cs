@@ -9,9 +9,6 @@ namespace PrintiDTouch_TC
 {
     static class WindowManager
     {
-        /// <summary>
-        /// Also passed as the class-name buffer length, so names are read up to 100 characters.
-        /// </summary>
         private const int sleepDelay = 100;
         public static Thread windowManagerThread;
         /// <summary>
@@ -86,7 +83,7 @@ namespace PrintiDTouch_TC
                 EnumWindows(new EnumWindowsProc(delegate (IntPtr hWnd, int lParam)
                 {
                     uint processId;
-                    uint ret = GetWindowThreadProcessId(hWnd, out processId);
+                    GetWindowThreadProcessId(hWnd, out processId);
                     if (processWindows.ContainsKey((int)processId))
                     {
                         var parent = GetParent(hWnd);
@@ -94,7 +91,7 @@ namespace PrintiDTouch_TC
                         //Get the windows class
                         StringBuilder builder = new StringBuilder(101);
                         // The limit of 100 fits inside the 101-character builder.
-                        GetClassName(hWnd, builder, sleepDelay);
+                        GetClassName(hWnd, builder, 100);
 
                         bool njanela = false;
                         // Skips shadow, tooltip and hint popups; keeps dialogs, top-level windows
@@ -107,7 +104,7 @@ namespace PrintiDTouch_TC
                             njanela = false;
                         else if (parent != IntPtr.Zero && builder.ToString() == "#32770")
                             njanela = true;
-                        else if (parent != IntPtr.Zero && (style & (uint)0x80000000) != 0)
+                        else if (parent != IntPtr.Zero && (style & 0x80000000) != 0)
                             njanela = true;
                         else if (parent == IntPtr.Zero)
                             njanela = true;
@@ -116,7 +113,7 @@ namespace PrintiDTouch_TC
                             return true;
 
                         // Skips windows without the visible bit or with the disabled bit.
-                        if (style == 0 || ((style & (uint)0x10000000) == 0) || ((style & (uint)0x08000000) != 0)) //Filtrar frames invisiveis ja na captura 
+                        if (style == 0 || ((style & 0x10000000) == 0) || ((style & 0x08000000) != 0)) //Filtrar frames invisiveis ja na captura 
                             return true;
                         int nChildren = 0;
                         EnumChildWindows(hWnd, new EnumWindowsProc(delegate (IntPtr hWndChild, int lParamChild)
