@@ -93,23 +93,23 @@ namespace PrintiDTouch_TC
                         // The limit of 100 fits inside the 101-character builder.
                         GetClassName(hWnd, builder, 100);
 
-                        bool njanela = false;
+                        bool keepWindow = false;
                         // Skips shadow, tooltip and hint popups; keeps dialogs, top-level windows
                         // and child windows whose style has the top bit set.
                         if (parent == IntPtr.Zero && builder.ToString() == "SysShadow")
-                            njanela = false;
+                            keepWindow = false;
                         else if (parent == IntPtr.Zero && builder.ToString() == "tooltips_class32")
-                            njanela = false;
+                            keepWindow = false;
                         else if (parent == IntPtr.Zero && builder.ToString() == "THintWindow")
-                            njanela = false;
+                            keepWindow = false;
                         else if (parent != IntPtr.Zero && builder.ToString() == "#32770")
-                            njanela = true;
+                            keepWindow = true;
                         else if (parent != IntPtr.Zero && (style & 0x80000000) != 0)
-                            njanela = true;
+                            keepWindow = true;
                         else if (parent == IntPtr.Zero)
-                            njanela = true;
+                            keepWindow = true;
 
-                        if (njanela == false)
+                        if (keepWindow == false)
                             return true;
 
                         // Skips windows without the visible bit or with the disabled bit.
